@@ -186,3 +186,29 @@ internal static class PatcherSelfUpdate
         }
     }
 }
+
+internal static class LaunchGate
+{
+    internal static async Task StartAsync(string exe, string root)
+    {
+        // A fresh pipe name per launch, reachable by the current user only.
+        var name = "Ralraren-gate-" + Guid.NewGuid().ToString("N");
+        await using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        var psi = new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = root };
+        psi.ArgumentList.Add("--launcher-pipe");
+        psi.ArgumentList.Add(name);
+        using var game = Process.Start(psi) ?? throw new IOException("Unable to start Ralraren.");
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var connected = pipe.WaitForConnectionAsync(timeout.Token);
+        // Throws if the game exits first or does not connect within 30 seconds.
+        if (await Task.WhenAny(connected, game.WaitForExitAsync(timeout.Token)) != connected || !connected.IsCompletedSuccessfully)
+            throw new IOException("Ralraren hat sich nicht mit dem Patcher verbunden / Ralraren did not connect to the launcher.");
+        var ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        using var reader = new StreamReader(pipe, leaveOpen: true);
+        await using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
+        await writer.WriteLineAsync(ticket);
+        // The game must answer with the same ticket.
+        if (await reader.ReadLineAsync(timeout.Token) != ticket)
+            throw new InvalidDataException("Ungültige Startbestätigung / Invalid launch handshake.");
+    }
+}
