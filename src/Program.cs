@@ -88,7 +88,7 @@ internal static class PatcherSelfUpdate
         try
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(8));
-            using var response = await Http.GetAsync(Root + "launchers/" + release.Version + "/Ralraren-Patcher.exe", HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+            using var response = await Http.GetAsync(Root + "launchers/" + release.Version + "/" + Name, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             response.EnsureSuccessStatusCode();
             // Content-Length is optional, so the read loop enforces the size limit as well.
             if (response.Content.Headers.ContentLength is { } expected && expected != release.Size)
